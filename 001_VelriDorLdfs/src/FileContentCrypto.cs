@@ -17,7 +17,7 @@ public static class FileContentCrypto
     public static byte[] WriteFileHeader(byte[] fileId, byte flags = 0)
     {
         if (fileId.Length != LdfsFormat.FileIdLength) throw new ArgumentException("file_id must be 16 bytes");
-        var header = new byte[LdfsFormat.FileHeaderSize];
+        var header = new byte[LdfsFormat.FileHeaderLength];
         LdfsFormat.Magic.CopyTo(header.AsSpan());
         // The header is the magic (3 bytes), then the flags byte, then the 16-byte file id.
         header[3] = flags;
@@ -27,7 +27,7 @@ public static class FileContentCrypto
 
     public static FileHeader ReadFileHeader(ReadOnlySpan<byte> cipherFile)
     {
-        if (cipherFile.Length < LdfsFormat.FileHeaderSize)
+        if (cipherFile.Length < LdfsFormat.FileHeaderLength)
             throw VelriDorException.HeaderCorrupt(false);
         // Only the magic is checked; the flags byte and file id are returned unchecked.
         if (!cipherFile[..3].SequenceEqual(LdfsFormat.Magic))
@@ -40,32 +40,32 @@ public static class FileContentCrypto
     public static long EncryptedSize(long plaintextSize)
     {
         if (plaintextSize < 0) throw new ArgumentOutOfRangeException(nameof(plaintextSize));
-        if (plaintextSize == 0) return LdfsFormat.FileHeaderSize;
+        if (plaintextSize == 0) return LdfsFormat.FileHeaderLength;
         // Blocks are rounded up. With 4096-byte blocks, 28 extra bytes per block and a 20-byte
         // header, 5000 bytes takes 2 blocks: 20 + 56 + 5000 = 5076.
-        long blocks = (plaintextSize + LdfsFormat.PlainBlockSize - 1) / LdfsFormat.PlainBlockSize;
-        return LdfsFormat.FileHeaderSize + blocks * (LdfsFormat.PhysicalNonceSize + LdfsFormat.TagSize) + plaintextSize;
+        long blocks = (plaintextSize + LdfsFormat.PlaintextBlockSize - 1) / LdfsFormat.PlaintextBlockSize;
+        return LdfsFormat.FileHeaderLength + blocks * (LdfsFormat.BlockNonceLength + LdfsFormat.GcmTagLength) + plaintextSize;
     }
 
     public static long PlaintextSize(long encryptedSize)
     {
         // An empty file is the header alone.
-        if (encryptedSize == LdfsFormat.FileHeaderSize) return 0;
-        if (encryptedSize < LdfsFormat.FileHeaderSize) throw VelriDorException.HeaderCorrupt(false);
-        long payload = encryptedSize - LdfsFormat.FileHeaderSize;
-        long blocks = payload / LdfsFormat.PhysicalBlockSize;
-        long rest = payload % LdfsFormat.PhysicalBlockSize;
+        if (encryptedSize == LdfsFormat.FileHeaderLength) return 0;
+        if (encryptedSize < LdfsFormat.FileHeaderLength) throw VelriDorException.HeaderCorrupt(false);
+        long payload = encryptedSize - LdfsFormat.FileHeaderLength;
+        long blocks = payload / LdfsFormat.PhysicalFullBlockSize;
+        long rest = payload % LdfsFormat.PhysicalFullBlockSize;
         // This is the inverse of EncryptedSize. A remainder of zero means every block was full.
-        if (rest == 0) return blocks * LdfsFormat.PlainBlockSize;
-        long last = rest - (LdfsFormat.PhysicalNonceSize + LdfsFormat.TagSize);
+        if (rest == 0) return blocks * LdfsFormat.PlaintextBlockSize;
+        long last = rest - (LdfsFormat.BlockNonceLength + LdfsFormat.GcmTagLength);
         // A remainder holding no data beyond nonce and tag, or more than a full block, cannot come
         // from EncryptedSize.
-        if (last <= 0 || last > LdfsFormat.PlainBlockSize) throw VelriDorException.HeaderCorrupt(false);
-        return blocks * LdfsFormat.PlainBlockSize + last;
+        if (last <= 0 || last > LdfsFormat.PlaintextBlockSize) throw VelriDorException.HeaderCorrupt(false);
+        return blocks * LdfsFormat.PlaintextBlockSize + last;
     }
 
     public static long BlockOffset(uint index) =>
-        LdfsFormat.FileHeaderSize + index * (long)LdfsFormat.PhysicalBlockSize;
+        LdfsFormat.FileHeaderLength + index * (long)LdfsFormat.PhysicalFullBlockSize;
 
     public static byte[] EncryptBlock(SecureBytes contentMasterKey, ReadOnlySpan<byte> fileId, uint blockIndex, ReadOnlySpan<byte> plaintextBlock, byte[]? nonce = null)
     {
@@ -89,19 +89,19 @@ public static class FileContentCrypto
         header.CopyTo(output, 0);
 
         using var cipher = new LdfsContentCipher(contentMasterKey, fileId);
-        int blocks = plaintext.Length == 0 ? 0 : (plaintext.Length + LdfsFormat.PlainBlockSize - 1) / LdfsFormat.PlainBlockSize;
+        int blocks = plaintext.Length == 0 ? 0 : (plaintext.Length + LdfsFormat.PlaintextBlockSize - 1) / LdfsFormat.PlaintextBlockSize;
         // When no factory is given, draw all nonces in one RNG call.
-        byte[]? allNonces = nonceFactory is null && blocks > 0 ? Randomness.Bytes(blocks * LdfsFormat.PhysicalNonceSize) : null;
+        byte[]? allNonces = nonceFactory is null && blocks > 0 ? Randomness.Bytes(blocks * LdfsFormat.BlockNonceLength) : null;
 
         int sourceOffset = 0;
-        int writeOffset = LdfsFormat.FileHeaderSize;
+        int writeOffset = LdfsFormat.FileHeaderLength;
         uint index = 0;
         while (sourceOffset < plaintext.Length)
         {
-            int len = Math.Min(LdfsFormat.PlainBlockSize, plaintext.Length - sourceOffset);
+            int len = Math.Min(LdfsFormat.PlaintextBlockSize, plaintext.Length - sourceOffset);
             ReadOnlySpan<byte> nonce = nonceFactory is not null
                 ? nonceFactory(index)!
-                : allNonces.AsSpan((int)index * LdfsFormat.PhysicalNonceSize, LdfsFormat.PhysicalNonceSize);
+                : allNonces.AsSpan((int)index * LdfsFormat.BlockNonceLength, LdfsFormat.BlockNonceLength);
 
             writeOffset += cipher.EncryptBlockInto(
                 index,
@@ -109,7 +109,7 @@ public static class FileContentCrypto
                 nonce,
                 output.AsSpan(writeOffset));
             // Advancing a full block even after a short last block still ends the loop.
-            sourceOffset += LdfsFormat.PlainBlockSize;
+            sourceOffset += LdfsFormat.PlaintextBlockSize;
             index++;
         }
         return output;
@@ -124,12 +124,12 @@ public static class FileContentCrypto
 
         using var cipher = new LdfsContentCipher(contentMasterKey, header.FileId);
         int writeOffset = 0;
-        int readOffset = LdfsFormat.FileHeaderSize;
+        int readOffset = LdfsFormat.FileHeaderLength;
         uint index = 0;
         while (readOffset < cipherFile.Length)
         {
             // Only the last physical block may be shorter than a full one.
-            int len = Math.Min(LdfsFormat.PhysicalBlockSize, cipherFile.Length - readOffset);
+            int len = Math.Min(LdfsFormat.PhysicalFullBlockSize, cipherFile.Length - readOffset);
             writeOffset += cipher.DecryptBlockInto(
                 index,
                 cipherFile.Slice(readOffset, len),

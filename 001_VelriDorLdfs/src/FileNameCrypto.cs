@@ -32,7 +32,7 @@ public static class FileNameCrypto
 
     /// <summary>True if the encrypted name does not fit into a 255-byte path component.</summary>
     public static bool IsLongName(string encryptedName) =>
-        Encoding.UTF8.GetByteCount(encryptedName) > LdfsFormat.MaxNameBytes;
+        Encoding.UTF8.GetByteCount(encryptedName) > LdfsFormat.MaxPhysicalNameBytes;
 
     /// <summary>Physical component for a long name.</summary>
     public static string PhysicalName(string encryptedName)

@@ -138,7 +138,7 @@ public sealed class LdfsContentCipher : IDisposable
         // block instead of throwing on a negative array size.
         var ptBuf = new byte[Math.Max(0, physicalBlock.Length - LdfsFormat.BlockOverhead)];
         var n = DecryptBlockInto(blockIndex, physicalBlock, ptBuf, pathForError);
-        return n == ptBuf.Length ? ptBuf : ptBuf[..n];
+        return n == ptBuf.Length ? ptBuf : ptBuf.AsSpan(0, n).ToArray();
     }
 
     public void Dispose() => _gcm.Dispose();

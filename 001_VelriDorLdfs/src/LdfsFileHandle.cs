@@ -58,7 +58,7 @@ public sealed class LdfsFileHandle : IDisposable
         // 4096 gives a 1000-byte buffer.
         var buf = new byte[(int)Math.Min((long)count, Math.Max(0, PlaintextSize - offset))];
         var n = ReadRangeInto(offset, buf);
-        return n == buf.Length ? buf : buf[..n];
+        return n == buf.Length ? buf : buf.AsSpan(0, n).ToArray();
     }
 
     /// <summary>

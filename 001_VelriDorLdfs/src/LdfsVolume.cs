@@ -483,11 +483,3 @@ public sealed class LdfsVolume
         if (map.Remove(physName)) SaveLongNames(parentPhys, map);
     }
 }
-
-/// <summary>File/folder info.</summary>
-public readonly record struct LdfsStat(
-    bool IsDirectory,
-    long Size,
-    DateTime CreationTimeUtc,
-    DateTime LastAccessTimeUtc,
-    DateTime LastWriteTimeUtc);

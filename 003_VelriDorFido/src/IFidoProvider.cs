@@ -3,36 +3,36 @@ using VelriDor.Core;
 namespace VelriDor.Fido;
 
 /// <summary>The seam between orchestration and the FIDO authenticator.</summary>
-public interface IFidoProvider
+public abstract class IFidoProvider
 {
     /// <summary>Connected authenticators as (name, HasHmacSecret).</summary>
-    Task<IReadOnlyList<AuthenticatorInfo>> ListAuthenticatorsAsync(CancellationToken ct = default);
+    public abstract Task<IReadOnlyList<AuthenticatorInfo>> ListAuthenticatorsAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Enroll a credential bound to <paramref name="rpId"/> under <paramref name="userLabel"/>.
     /// <paramref name="requirePin"/> selects whether user verification is required.
     /// </summary>
-    Task<EnrolledCredential> EnrollAsync(string rpId, string userLabel, bool requirePin = true, CancellationToken ct = default);
+    public abstract Task<EnrolledCredential> EnrollAsync(string rpId, string userLabel, bool requirePin = true, CancellationToken ct = default);
 
     /// <summary>
     /// Derive the secret for the named credential on the current authenticator from <paramref name="salt"/>.
     /// </summary>
-    Task<SecureBytes> DeriveSecretAsync(string rpId, byte[] credentialId, byte[] salt, bool requirePin, CancellationToken ct = default);
+    public abstract Task<SecureBytes> DeriveSecretAsync(string rpId, byte[] credentialId, byte[] salt, bool requirePin, CancellationToken ct = default);
 
     /// <summary>
     /// Read the marker bytes stored on the current authenticator, if any.
     /// </summary>
-    Task<byte[]?> ReadMarkerAsync(CancellationToken ct = default);
+    public abstract Task<byte[]?> ReadMarkerAsync(CancellationToken ct = default);
 
     /// <summary>Assert over <paramref name="rpId"/> with <paramref name="salt"/> and return the
     /// credentialId, the secret and the signed assertion data.
     /// The returned binding owns the secret; dispose when done.</summary>
-    Task<ResidentBinding> BindResidentAsync(string rpId, byte[] salt, bool requirePin, CancellationToken ct = default);
+    public abstract Task<ResidentBinding?> BindResidentAsync(string rpId, byte[] salt, bool requirePin, CancellationToken ct = default);
 
     /// <summary>
     /// Try the given credentialIds in order; first match wins. Returns the WINNING credentialId +
     /// its secret.</summary>
-    public async Task<(byte[] CredentialId, SecureBytes Secret)> DeriveSecretMultiAsync(
+    public virtual async Task<(byte[] CredentialId, SecureBytes Secret)> DeriveSecretMultiAsync(
         string rpId,
         IReadOnlyList<byte[]> credentialIds,
         byte[] salt,

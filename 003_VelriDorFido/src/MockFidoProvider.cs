@@ -31,10 +31,10 @@ public sealed class MockFidoProvider : IFidoProvider
         _card = card;
     }
 
-    public Task<byte[]?> ReadMarkerAsync(CancellationToken ct = default) =>
+    public override Task<byte[]?> ReadMarkerAsync(CancellationToken ct = default) =>
         Task.FromResult(_card?.Marker);
 
-    public async Task<ResidentBinding?> BindResidentAsync(
+    public override async Task<ResidentBinding?> BindResidentAsync(
         string rpId, byte[] salt, bool requirePin, CancellationToken ct = default)
     {
         // No card means no resident credential, which the binding path treats as a key that is not
@@ -55,19 +55,19 @@ public sealed class MockFidoProvider : IFidoProvider
         return new ResidentBinding(credentialId, secret, authData, signature, clientDataHash);
     }
 
-    public Task<IReadOnlyList<AuthenticatorInfo>> ListAuthenticatorsAsync(CancellationToken ct = default) =>
+    public override Task<IReadOnlyList<AuthenticatorInfo>> ListAuthenticatorsAsync(CancellationToken ct = default) =>
         Task.FromResult<IReadOnlyList<AuthenticatorInfo>>(
-            new[] { new AuthenticatorInfo(_name, HmacSecretSupported: true) });
+            new[] { new AuthenticatorInfo(_name, HasHmacSecret: true) });
 
     /// <summary>
     /// The id is random, so with a known-credential list the new id is rejected by
     /// DeriveSecretAsync unless it was added to that list.
     /// </summary>
-    public Task<EnrolledCredential> EnrollAsync(
+    public override Task<EnrolledCredential> EnrollAsync(
         string rpId, string userLabel, bool requirePin = true, CancellationToken ct = default) =>
         Task.FromResult(new EnrolledCredential(Randomness.Bytes(32), rpId));
 
-    public Task<SecureBytes> DeriveSecretAsync(
+    public override Task<SecureBytes> DeriveSecretAsync(
         string rpId, byte[] credentialId, byte[] salt, bool requirePin,
         CancellationToken ct = default)
     {

@@ -49,17 +49,17 @@ public sealed class WebAuthnFidoProvider : IFidoProvider
         return names;
     }
 
-    public Task<IReadOnlyList<AuthenticatorInfo>> ListAuthenticatorsAsync(CancellationToken ct = default)
+    public override Task<IReadOnlyList<AuthenticatorInfo>> ListAuthenticatorsAsync(CancellationToken ct = default)
     {
         // Throws on non-Windows, so listing needs a Windows host.
         var version = ApiVersion();
         // hmac-secret needs API >= 4.
         var info = new AuthenticatorInfo($"Windows Security Key (webauthn v{version})",
-            HmacSecretSupported: version >= 4);
+            HasHmacSecret: version >= 4);
         return Task.FromResult<IReadOnlyList<AuthenticatorInfo>>(new[] { info });
     }
 
-    public Task<EnrolledCredential> EnrollAsync(
+    public override Task<EnrolledCredential> EnrollAsync(
         string rpId, string userLabel, bool requirePin = true, CancellationToken ct = default) =>
         Task.Run(() =>
         {
@@ -68,7 +68,7 @@ public sealed class WebAuthnFidoProvider : IFidoProvider
             return new EnrolledCredential(id, rpId);
         }, ct);
 
-    public Task<SecureBytes> DeriveSecretAsync(
+    public override Task<SecureBytes> DeriveSecretAsync(
         string rpId, byte[] credentialId, byte[] salt, bool requirePin, CancellationToken ct = default) =>
         Task.Run(() =>
         {
@@ -84,22 +84,22 @@ public sealed class WebAuthnFidoProvider : IFidoProvider
         }, ct);
 
     /// <summary>
-    /// One assertion across all given credential ids; returns the unwrap value and a
+    /// One assertion across all given credential ids; returns the answering credential id and a
     /// <strong>SecureBytes</strong> hmac-secret output. The plaintext output buffer is wiped in finally.
     /// </summary>
-    public Task<(byte[] UnwrapValue, SecureBytes HmacSecret)> DeriveSecretMultiAsync(
+    public override Task<(byte[] CredentialId, SecureBytes Secret)> DeriveSecretMultiAsync(
         string rpId, IReadOnlyList<byte[]> credentialIds, byte[] salt, bool requirePin,
         CancellationToken ct = default) =>
         Task.Run(() =>
         {
             if (!OperatingSystem.IsWindows())
                 throw VelriDorException.NoAuthenticatorPresent();
-            var (unwrapValue, secret) =
+            var (credentialId, secret) =
                 WebAuthnNative.GetAssertionHmacSecretMulti(rpId, credentialIds, salt, requirePin);
             try
             {
-                // The unwrap value is returned as-is; only the hmac-secret output is wiped here.
-                return (unwrapValue, new SecureBytes(secret));
+                // The credential id is returned as-is; only the hmac-secret output is wiped here.
+                return (credentialId, new SecureBytes(secret));
             }
             finally
             {
@@ -107,17 +107,17 @@ public sealed class WebAuthnFidoProvider : IFidoProvider
             }
         }, ct);
 
-    public Task<byte[]?> ReadMarkerAsync(CancellationToken ct = default) =>
+    public override Task<byte[]?> ReadMarkerAsync(CancellationToken ct = default) =>
         Task.Run(() =>
         {
             if (!OperatingSystem.IsWindows()) throw VelriDorException.NoAuthenticatorPresent();
             // The marker lives in a separate relying party, and its user handle is the marker
             // bytes; no PIN is asked for reading it.
             return WebAuthnNative.GetAssertionDiscoverable(
-                "marker." + CydenixMarker.RpId, clientDataHash: null, requirePin: false)?.UserId;
+                "marker." + CydenixMarker.RpId, salt: null, requirePin: false)?.UserId;
         }, ct);
 
-    public Task<ResidentBinding?> BindResidentAsync(
+    public override Task<ResidentBinding?> BindResidentAsync(
         string rpId, byte[] salt, bool requirePin, CancellationToken ct = default) =>
         Task.Run<ResidentBinding?>(() =>
         {
