@@ -278,7 +278,7 @@ public sealed class VaultCoordinator : IDisposable
                     .ToList();
                 // This call blocks on the user touching the key and possibly entering a PIN, so it
                 // runs on its own task and outside the lock.
-                var (unlockerId, kek) = await _fido.DeriveFirstMatchingAsync("drive-unlock.example", candidates, header.Policy.RequirePin, default);
+                var (unlockerId, kek) = await _fido.DeriveFirstMatchingAsync(CydenixMarker.RpId, candidates, header.Policy.RequirePin, default);
                 using (kek)
                 {
                     // First throws if the returned id has no matching unlocker; the general catch
@@ -305,7 +305,7 @@ public sealed class VaultCoordinator : IDisposable
         {
             // Keep the VMK only if the machine is still waiting for it. A key removal or sleep
             // during the assertion moves the state on, and the late secret is then discarded.
-            if (_state.Kind != VaultStateKind.Preparing)
+            if (_state.Kind != VaultStateKind.AwaitingTouch)
             {
                 vmk.Dispose();
                 return;

@@ -35,7 +35,7 @@ public sealed class VaultDaemon : IDisposable
         // removal, even one that is neither an add nor a remove.
         _watcher.Start((change, _) =>
         {
-            if (change == DeviceChange.Added)
+            if (change == DeviceChange.Inserted)
                 _coordinator.RequestUnlockOnInsert();
             else
                 _coordinator.Send(new VaultEvent.KeyRemoved());

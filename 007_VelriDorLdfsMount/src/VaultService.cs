@@ -143,7 +143,7 @@ public static class VaultService
         if (candidates.Count == 0)
             throw new InvalidOperationException("This vault has no security key unlocker. Use the recovery phrase.");
         var (unlockerId, secret) = await fido.DeriveFirstMatchingAsync(
-            "vault.example", candidates, header.Policy.RequirePin, ct);
+            CydenixMarker.RpId, candidates, header.Policy.RequirePin, ct);
         using var _ = secret;
         // DeriveFirstMatchingAsync only chooses among the candidate ids built from
         // header.Unlockers. So First is expected to find a match.

@@ -12,25 +12,13 @@ namespace VelriDor.Tests;
 [Collection("key bus")]
 public class HostStandInTests : IDisposable
 {
-    private static readonly string Bus = Path.Combine(Path.GetTempPath(), "velridor-bus-" + Process.GetCurrentProcess().Id);
-    private static readonly string Script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/win32/standin-key"));
     private static readonly byte[] Salt = Enumerable.Repeat((byte)5, 32).ToArray();
 
-    static HostStandInTests() => Environment.SetEnvironmentVariable("CYDENIX_STANDIN_DIR", Bus);
+    public HostStandInTests() => KeyBus.Clear();
 
-    public HostStandInTests() => Plug("list");
+    public void Dispose() => KeyBus.Clear();
 
-    public void Dispose()
-    {
-        if (Directory.Exists(Path.Combine(Bus, "keys"))) Directory.Delete(Path.Combine(Bus, "keys"), true);
-    }
-
-    internal static void Plug(params string[] args)
-    {
-        var p = Process.Start(new ProcessStartInfo("sh", $"\"{Script}\" {string.Join(" ", args)}") { UseShellExecute = false })!;
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-    }
+    private static void Plug(params string[] args) => KeyBus.Plug(args);
 
     [Fact]
     public void WatcherSeesAUsbKeyPluggedInAndPulledOut()
