@@ -139,7 +139,7 @@ public sealed class AppRegistry : IDisposable
         // While a key is being added, a device change is most likely the new key being plugged in; ignore it so the pending attempt is left undisturbed.
         if (_addKeyInProgress) return;
         // Any change other than an arrival is handled as a removal.
-        if (change == DeviceChange.Arrived)
+        if (change == DeviceChange.Inserted)
         {
             foreach (VaultEntry v in _vaults)
                 if (v.State.Kind == VaultStateKind.AwaitingTouch)
@@ -246,7 +246,7 @@ public sealed class AppRegistry : IDisposable
     {
         // A drive waiting for a touch is also told its key was removed, so the pending unlock
         // ends.
-        bool wasMounted = entry.State.Kind is VaultStateKind.Mounted or VaultStateKind.AwaitingTouch;
+        bool wasMounted = entry.State.Kind is VaultStateKind.Unlocked or VaultStateKind.AwaitingTouch;
         if (wasMounted) entry.Coordinator.Send(new VaultEvent.KeyRemoved());
         // Polls 50 times at 100 ms, which is at most five seconds, for the coordinator to report
         // Locked.
@@ -393,7 +393,7 @@ public sealed class AppRegistry : IDisposable
         try
         {
             (string unlockerId, SecureBytes secret) = await _fido.DeriveFirstMatchingAsync(
-                "CYDENIX.drive-maker.example", unlockers, header.Policy.RequirePin);
+                CydenixMarker.RpId, unlockers, header.Policy.RequirePin);
             Unlocker unlocker;
             // The touched key's secret is disposed as soon as the master key is unwrapped. Only
             // the master key is kept, until enroll or cancel.
@@ -485,7 +485,7 @@ public sealed class AppRegistry : IDisposable
                         CleanTraces();
                         break;
                     // The drive opens once after a requested unlock, then the flag is cleared.
-                    case VaultStateKind.Mounted when entry.OpenOnUnlock:
+                    case VaultStateKind.Unlocked when entry.OpenOnUnlock:
                         entry.OpenOnUnlock = false;
                         OpenDrive(entry);
                         break;

@@ -30,7 +30,7 @@ internal sealed class GlobalHotKey : NativeWindow, IDisposable
     private GlobalHotKey(uint modifiers, Keys key, Action action)
     {
         _action = action;
-        CreateHandle(new CreateParams());
+        CreateHandle(new CreateParams { Caption = "" });
         // MOD_NOREPEAT is always added, whatever modifiers the caller passes.
         _registered = RegisterHotKey(Handle, HotKeyId, modifiers | MOD_NOREPEAT, (uint)key);
         if (!_registered) DestroyHandle();

@@ -20,6 +20,9 @@ internal static class Loc
     /// </summary>
     private static readonly CultureInfo English = CultureInfo.GetCultureInfo("en-US");
 
+    /// <summary>The product name shown in the tray, titles and notifications.</summary>
+    internal const string BrandName = "CYDENIX";
+
     /// <summary>Pin the process to English for both new threads and the main thread.</summary>
     internal static void Init()
     {

@@ -133,8 +133,8 @@ public sealed class TrayContext : ApplicationContext
     private void UpdateTray()
     {
         // Reading counts as open because the key was removed but the drive has not yet locked.
-        var mounted = _registry.Vaults.Count(v => v.State.Kind is VaultStateKind.Mounted or VaultStateKind.Reading);
-        var locking = _registry.Vaults.Any(v => v.State.Kind == VaultStateKind.LockingAfterEject);
+        var mounted = _registry.Vaults.Count(v => v.State.Kind is VaultStateKind.Unlocked or VaultStateKind.GracePeriod);
+        var locking = _registry.Vaults.Any(v => v.State.Kind == VaultStateKind.ForceDetaching);
         var anyMounted = mounted > 0 || locking;
         var update = _updates.Phase != UpdatePhase.None;
         _tray.Icon = anyMounted && update ? _iconUnlockedBadge
@@ -265,7 +265,7 @@ public sealed class TrayContext : ApplicationContext
     private ToolStripItem[] PrimaryActions(VaultEntry v) => v.State.Kind switch
     {
         VaultStateKind.Locked => new[] { Item(Loc.T("Unlock CYDENIX Drive"), () => _registry.Unlock(v), MenuActionGlyph.Unlock) },
-        VaultStateKind.Mounted or VaultStateKind.Reading => new[]
+        VaultStateKind.Unlocked or VaultStateKind.GracePeriod => new[]
         {
             Item(Loc.T("Open CYDENIX Drive"), () => OpenDrive(v), MenuActionGlyph.Open),
             LockNowItem(v),
@@ -289,7 +289,7 @@ public sealed class TrayContext : ApplicationContext
         ApplyNested(parent);
         // Removing a key is offered only while the drive is open; recovery unlock only while it is
         // locked.
-        var canRemove = v.State.Kind is VaultStateKind.Mounted or VaultStateKind.Reading;
+        var canRemove = v.State.Kind is VaultStateKind.Unlocked or VaultStateKind.GracePeriod;
 
         parent.DropDownItems.Add(Item(Loc.T("Add a key"), () => OpenAddKey(v), MenuActionGlyph.AddKey));
         if (canRemove)
@@ -723,16 +723,16 @@ public sealed class TrayContext : ApplicationContext
     /// States in which the drive is between locked and open and takes no menu actions.
     /// </summary>
     private static bool IsWorking(VaultStateKind k) =>
-        k is VaultStateKind.WaitingForTouch or VaultStateKind.Mounting or VaultStateKind.LockingAfterEject;
+        k is VaultStateKind.AwaitingTouch or VaultStateKind.Mounting or VaultStateKind.ForceDetaching;
 
     private static string StateText(VaultState s) => s.Kind switch
     {
         VaultStateKind.Locked => Loc.T("Locked"),
-        VaultStateKind.WaitingForTouch => Loc.T("Touch your key"),
+        VaultStateKind.AwaitingTouch => Loc.T("Touch your key"),
         VaultStateKind.Mounting => Loc.T("Mounting…"),
-        VaultStateKind.Mounted => Loc.T("Unlocked"),
-        VaultStateKind.Reading => Loc.T("Key removed — locking soon…"),
-        VaultStateKind.LockingAfterEject => Loc.T("Locking…"),
+        VaultStateKind.Unlocked => Loc.T("Unlocked"),
+        VaultStateKind.GracePeriod => Loc.T("Key removed — locking soon…"),
+        VaultStateKind.ForceDetaching => Loc.T("Locking…"),
         _ => s.Kind.ToString(),
     };
 
@@ -742,7 +742,7 @@ public sealed class TrayContext : ApplicationContext
     private static ToolStripItem Header(VaultEntry v) =>
         new MenuHeaderItem("CYDENIX", StateText(v.State),
             v.State.Kind is VaultStateKind.Locked ? false :
-            v.State.Kind is VaultStateKind.Mounted or VaultStateKind.Reading ? true :
+            v.State.Kind is VaultStateKind.Unlocked or VaultStateKind.GracePeriod ? true :
             default(bool?));
     private static ToolStripSeparator Sep() => new() { Margin = Padding.Empty };
     private static ToolStripMenuItem Item(string title, Action onClick, MenuActionGlyph glyph = MenuActionGlyph.None)

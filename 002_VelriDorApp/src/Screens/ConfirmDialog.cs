@@ -88,7 +88,7 @@ internal static class ConfirmDialog
         var first = true;
         foreach (var (style, text) in blocks)
         {
-            var lbl = Copy.Body(text, small: style == Style.Note);
+            var lbl = Copy.Body(text, muted: style == Style.Note);
             lbl.Font = style switch
             {
                 Style.Heading or Style.Bold => Theme.BodyBold,

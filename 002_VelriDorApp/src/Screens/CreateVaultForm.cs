@@ -90,7 +90,7 @@ internal sealed class CreateVaultForm : AppWindow
         var stack = Col();
         stack.Controls.Add(Copy.Body(Loc.F(
             "Insert your CYDENIX Key and touch it when it blinks. Your key must have a PIN — you’ll enter it once. If it has no PIN yet, the system dialog will help you set one (at least {0} characters; {1} or more recommended).",
-            MinPinLength, RecommendedPinLength), selectable: true));
+            MinPinLength, RecommendedPinLength), muted: true));
 
         var err = new ErrorLabel { Margin = new Padding(0, 8, 0, 0) };
         err.Set(error);
@@ -290,9 +290,9 @@ internal sealed class CreateVaultForm : AppWindow
         // screen that has been replaced.
         _showCreateError = null;
         _showRecoveryError = null;
-        _host.Configure(IconKind.UsbKey, Loc.T("Creating CYDENIX Drive"), 2, 3, busy: true);
+        _host.Configure(IconKind.UsbKey, Loc.T("Creating CYDENIX Drive"), 2, 3);
         var stack = Col();
-        var note = Copy.Body(Loc.T("Touch your key twice during setup — once each time it blinks."), selectable: true);
+        var note = Copy.Body(Loc.T("Touch your key twice during setup — once each time it blinks."), muted: true);
         note.Margin = new Padding(0, 0, 0, 8);
         note.TextAlign = ContentAlignment.MiddleCenter;
         // Wrap the note to the column width.
@@ -316,7 +316,7 @@ internal sealed class CreateVaultForm : AppWindow
         // of writing to disposed step-1 controls.
         _showCreateError = null;
 
-        _host.Configure(IconKind.Key, Loc.T("Write down your recovery phrase"), 3, 3, busy: false);
+        _host.Configure(IconKind.Key, Loc.T("Write down your recovery phrase"), 3, 3);
         DarkField? answer = null;
         LabeledFieldRow? answerRow = null;
 
@@ -325,7 +325,7 @@ internal sealed class CreateVaultForm : AppWindow
 
         stack.Controls.Add(Copy.Body(
             Loc.T("This is the only way to unlock if you lose your CYDENIX Key. Write it on paper and keep it offline — don’t store it on your computer or photograph it."),
-            selectable: true));
+            muted: true));
 
         var grid = new RecoveryWordGrid(_words)
         {
@@ -410,7 +410,7 @@ internal sealed class CreateVaultForm : AppWindow
         int labelW = TextRenderer.MeasureText(lbl.Text, lbl.Font).Width + 12;
         lbl.Width = labelW;
         lbl.AutoSize = true;
-        answer = new DarkField(isPassword: false) { Dock = DockStyle.Fill, Margin = Padding.Empty, CenterRecoveryText = true };
+        answer = new DarkField(password: false) { Dock = DockStyle.Fill, Margin = Padding.Empty, CenterRecoveryText = true };
         answerRow = new LabeledFieldRow(lbl, answer) { BackColor = Theme.Bg, Margin = Padding.Empty, Padding = Padding.Empty };
         stack.Controls.Add(answerRow);
         void ScrollAnswerToVisible()
@@ -514,7 +514,7 @@ internal sealed class CreateVaultForm : AppWindow
         };
         _host.SetFooter(finish);
         // Keep the recovery phrase grid and instruction block fully visible.
-        _host.FitHeight();
+        _host.FitHeight(0);
         // Focus and scrolling have to wait for a window handle. When none exists yet, they are
         // queued for the first Shown event, and that handler unhooks itself.
         if (IsHandleCreated)

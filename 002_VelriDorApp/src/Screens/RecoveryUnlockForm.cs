@@ -47,7 +47,7 @@ internal static class RecoveryUnlockForm
             int n = i;
             var num = new ThemedLabel { Muted = true, Text = $"{n + 1}.", ForeColor = Theme.Muted, Font = Theme.Body, AutoSize = false, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 4, 0) };
             // One cell = number label plus its field.
-            var cell = new LabeledFieldRow(num, fields[n] = new DarkField(masked: true) { TabIndex = 0, CenterRecoveryText = true });
+            var cell = new LabeledFieldRow(num, fields[n] = new DarkField(password: true) { TabIndex = 0, CenterRecoveryText = true });
             fields[n].Inner.Font = Theme.Mono;
             cell.TabIndex = n;
             cell.AutoSize = false;

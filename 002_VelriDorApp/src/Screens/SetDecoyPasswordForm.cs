@@ -36,8 +36,8 @@ internal sealed class SetDecoyPasswordForm : AppWindow
             "CYDENIX lets you create a decoy drive in case you’re forced to unlock your CYDENIX Drive against your wishes. You can open the decoy drive instead, which contains decoy files."), muted: true));
 
         // Both fields are 4 pixels narrower than the 496-pixel column.
-        var p1 = new DarkField(masked: true) { Width = InnerWidth() - 4, Margin = new Padding(0, 12, 0, 8) };
-        var p2 = new DarkField(masked: true) { Width = InnerWidth() - 4 };
+        var p1 = new DarkField(password: true) { Width = InnerWidth() - 4, Margin = new Padding(0, 12, 0, 8) };
+        var p2 = new DarkField(password: true) { Width = InnerWidth() - 4 };
         // Placeholders, not sibling labels: the field is one bordered box (see DarkField).
         p1.Placeholder = Loc.T("Decoy drive password");
         p2.Placeholder = Loc.T("Confirm password");
@@ -62,7 +62,7 @@ internal sealed class SetDecoyPasswordForm : AppWindow
         content.Controls.Add(hint);
         content.Controls.Add(err);
         _host.ShowContent(content);
-        _host.FitHeight(minBodyBottom: 250);
+        _host.FitHeight(bodyMin: 250);
 
         var save = new FlatButton(Loc.T("Save"), ButtonKind.Primary);
         var cancel = new FlatButton(Loc.T("Cancel"), ButtonKind.Secondary);
@@ -110,7 +110,7 @@ internal sealed class SetDecoyPasswordForm : AppWindow
         _host.ShowBusy(Loc.T("Preparing the decoy drive…"));
         // Empty footer: no button can be pressed while the decoy drive is being prepared.
         _host.SetFooter();
-        _host.FitHeight(minBodyBottom: 150);
+        _host.FitHeight(bodyMin: 150);
     }
 
     private void ShowDone()
@@ -129,7 +129,7 @@ internal sealed class SetDecoyPasswordForm : AppWindow
         var done = new FlatButton(Loc.T("Done"), ButtonKind.Primary);
         done.Click += (_, _) => Close();
         _host.SetFooter(done);
-        _host.FitHeight(minBodyBottom: 200);
+        _host.FitHeight(bodyMin: 200);
     }
 
     private void ShowFailed(string message)
@@ -139,7 +139,7 @@ internal sealed class SetDecoyPasswordForm : AppWindow
         var ok = new FlatButton(Loc.T("OK"), ButtonKind.Primary);
         ok.Click += (_, _) => Close();
         _host.SetFooter(ok);
-        _host.FitHeight(minBodyBottom: 120);
+        _host.FitHeight(bodyMin: 120);
     }
 
     private static FlowLayoutPanel Column() => new()

@@ -16,10 +16,8 @@ internal sealed class DarkField : Panel, IThemeAware
         BackColor = Theme.Bg;
         Inner = new TextBox { BorderStyle = BorderStyle.None, AutoSize = false, BackColor = Theme.Input, ForeColor = Theme.Text, Font = Theme.Body, Dock = DockStyle.None, UseSystemPasswordChar = password };
         Controls.Add(Inner);
-        // Font and DPI changes both change the scaled height, so either one recomputes the
-        // metrics.
+        // A font change changes the scaled height, so it recomputes the metrics.
         Inner.FontChanged += (_, _) => RefreshMetrics();
-        DpiChangedAfterParent += (_, _) => RefreshMetrics();
         Inner.GotFocus += (_, _) => { _focused = true; Invalidate(); };
         Inner.LostFocus += (_, _) => { _focused = false; Invalidate(); };
     }
