@@ -311,8 +311,16 @@ public sealed class AppRegistry : IDisposable
     private static void OpenDrive(VaultEntry entry)
     {
         string? mountPoint = entry.Coordinator.MountPoint;
-        // A trailing backslash makes the shell open the root of the mounted drive.
-        if (mountPoint is not null) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mountPoint + "\\") { UseShellExecute = true });
+        // A trailing backslash makes the shell open the root of the mounted drive. This runs inside
+        // the state callback, so a shell that can't open it must not stop the state change.
+        try
+        {
+            if (mountPoint is not null) System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(mountPoint + "\\") { UseShellExecute = true });
+        }
+        catch
+        {
+            // No shell for the drive; stay silent.
+        }
     }
 
     /// <summary>Sets this drive’s decoy password.</summary>

@@ -38,7 +38,7 @@ public sealed class TrayContext : ApplicationContext
     {
         // Events from the registry, update service and theme can arrive off the UI thread;
         // handlers marshal back through this context before touching WinForms controls.
-        _ui = SynchronizationContext.Current ?? new SynchronizationContext();
+        _ui = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         _iconLocked = TrayGlyph.Create(false);
         _iconUnlocked = TrayGlyph.Create(true);
         _iconLockedBadge = BrandIcons.CreateTrayIcon(false, update: true);

@@ -28,7 +28,7 @@ internal sealed class UpdateService : IDisposable
 
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
     private readonly Uri _feed;
-    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
+    private readonly SynchronizationContext _context = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
     private System.Threading.Timer? _timer;
 
     public UpdateService(bool autoCheck)
@@ -181,11 +181,7 @@ internal sealed class UpdateService : IDisposable
         Raise();
     }
 
-    private void Raise()
-    {
-        if (_context is null) Changed?.Invoke();
-        else _context.Post(_ => Changed?.Invoke(), null);
-    }
+    private void Raise() => _context.Post(_ => Changed?.Invoke(), null);
 
     public void Dispose()
     {
