@@ -8,7 +8,14 @@ internal static class KeyBus
     private static readonly string Dir = Path.Combine(Path.GetTempPath(), "velridor-bus-" + Process.GetCurrentProcess().Id);
     private static readonly string Script = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/win32/standin-key"));
 
-    static KeyBus() => Environment.SetEnvironmentVariable("CYDENIX_STANDIN_DIR", Dir);
+    /// <summary>The tray program's settings folder (Mono's ApplicationData) for these tests.</summary>
+    public static readonly string ConfigHome = Path.Combine(Dir, "config");
+
+    static KeyBus()
+    {
+        Environment.SetEnvironmentVariable("CYDENIX_STANDIN_DIR", Dir);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+    }
 
     public static void Clear()
     {

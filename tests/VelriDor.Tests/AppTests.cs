@@ -1,0 +1,260 @@
+using VelriDor.App;
+using VelriDor.App.Ui;
+using VelriDor.Core;
+using VelriDor.Vault;
+
+namespace VelriDor.Tests;
+
+/// <summary>The tray program's jobs through <see cref="AppRegistry"/>, as TrayContext drives them, on the stand-in key bus.</summary>
+[Collection("key bus")]
+public class AppTests : IDisposable
+{
+    private readonly string _drives = Path.Combine(Path.GetTempPath(), "velridor-app-" + Guid.NewGuid().ToString("N"));
+
+    public AppTests()
+    {
+        KeyBus.Clear();
+        if (Directory.Exists(KeyBus.ConfigHome)) Directory.Delete(KeyBus.ConfigHome, true);
+        Directory.CreateDirectory(_drives);
+    }
+
+    public void Dispose()
+    {
+        KeyBus.Clear();
+        if (Directory.Exists(_drives)) Directory.Delete(_drives, true);
+    }
+
+    private static AppRegistry Started()
+    {
+        var registry = new AppRegistry();
+        registry.Start();
+        return registry;
+    }
+
+    private async Task<(AppRegistry Registry, AppRegistry.PendingVault Pending)> CreateCommitted()
+    {
+        KeyBus.Plug("add", "card", "nfc");
+        var registry = Started();
+        var pending = await registry.CreateAsync(_drives, "CYDENIX");
+        registry.CommitCreate(pending);
+        Assert.True(KeyBus.Until(() => registry.Vaults.Single().State.Kind == VaultStateKind.Unlocked));
+        return (registry, pending);
+    }
+
+    [Fact]
+    public async Task CreatedDriveIsCommittedMountedAndListed()
+    {
+        var (registry, pending) = await CreateCommitted();
+        using (registry)
+        {
+            Assert.Equal(24, pending.Words.Length);
+            var entry = registry.Vaults.Single();
+            Assert.Equal(entry.Coordinator.MountPoint, entry.State.MountPoint!.Path);
+            Assert.False(registry.CanAddVault);
+            Assert.Contains(pending.Layout.Root, File.ReadAllText(Path.Combine(KeyBus.ConfigHome, "CYDENIX", "vaults.json")).Replace("\\\\", "\\"));
+            registry.Lock(entry);
+            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+        }
+        // The next start finds the drive again, locked.
+        using var again = Started();
+        Assert.Equal(VaultStateKind.Locked, again.Vaults.Single().State.Kind);
+    }
+
+    [Fact]
+    public async Task DiscardedCreateLeavesNothingAndNoKeyLeavesNothing()
+    {
+        using var registry = Started();
+        var error = await Assert.ThrowsAsync<VelriDorException>(() => registry.CreateAsync(_drives, "CYDENIX"));
+        Assert.Equal(VelriDorErrorKind.Timeout, error.Kind);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(_drives));
+
+        KeyBus.Plug("add", "card", "nfc");
+        var pending = await registry.CreateAsync(_drives, "CYDENIX");
+        AppRegistry.DiscardCreate(pending);
+        Assert.False(Directory.Exists(pending.Layout.Root));
+        Assert.Empty(registry.Vaults);
+    }
+
+    [Fact]
+    public async Task ExistingDriveIsAddedOnceAndAFolderThatIsNoDriveSaysWhy()
+    {
+        string root;
+        var (creator, pending) = await CreateCommitted();
+        using (creator)
+        {
+            root = pending.Layout.Root;
+            creator.Remove(creator.Vaults.Single());
+        }
+        using var registry = Started();
+        Assert.StartsWith("Couldn’t load CYDENIX Drive", registry.AddExisting(_drives));
+        Assert.Null(registry.AddExisting(root));
+        Assert.Single(registry.Vaults);
+        Assert.Equal("A CYDENIX Drive already exists.", registry.AddExisting(root));
+    }
+
+    [Fact]
+    public async Task RecoveryWordsUnlockTheDrive()
+    {
+        var (registry, pending) = await CreateCommitted();
+        using (registry)
+        {
+            var entry = registry.Vaults.Single();
+            registry.Lock(entry);
+            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+            var wrong = (string[])pending.Words.Clone();
+            (wrong[0], wrong[1]) = (wrong[1], wrong[0]);
+            Assert.False(AppRegistry.CheckRecovery(entry, wrong));
+            Assert.True(AppRegistry.CheckRecovery(entry, pending.Words));
+            registry.UnlockWithRecovery(entry, pending.Words);
+            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
+        }
+    }
+
+    [Fact]
+    public async Task AKeyIsAddedWithTheEnrolledKeyAndRevokedWhileTwoWaysRemain()
+    {
+        var (registry, _) = await CreateCommitted();
+        using (registry)
+        {
+            var entry = registry.Vaults.Single();
+            var first = entry.Header.FidoUnlockers.Single().Id;
+            Assert.Equal(VelriDorErrorKind.SlotsMinimum, Assert.Throws<VelriDorException>(() => registry.RevokeKey(entry, first)).Kind);
+
+            await registry.AddKeyUnlockAsync(entry);
+            KeyBus.Plug("remove", "card");
+            KeyBus.Plug("add", "spare", "nfc");
+            await registry.AddKeyEnrollAsync();
+            Assert.Equal(2, entry.FidoKeyCount);
+
+            registry.RevokeKey(entry, first);
+            Assert.Equal(1, HeaderStore.Load(entry.Layout).Header.FidoUnlockers.Count());
+            // The spare key alone unlocks it now.
+            registry.Lock(entry);
+            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+            registry.Unlock(entry);
+            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
+        }
+    }
+
+    [Fact]
+    public async Task AddingAKeyNeedsAnEnrolledKeyFirst()
+    {
+        var (registry, _) = await CreateCommitted();
+        using (registry)
+        {
+            KeyBus.Plug("remove", "card");
+            KeyBus.Plug("add", "stranger", "nfc");
+            var e = await Assert.ThrowsAsync<VelriDorException>(() => registry.AddKeyUnlockAsync(registry.Vaults.Single()));
+            Assert.Equal(VelriDorErrorKind.InvalidCredential, e.Kind);
+            Assert.Equal(VelriDorErrorKind.UnwrapFailed, (await Assert.ThrowsAsync<VelriDorException>(() => registry.AddKeyEnrollAsync())).Kind);
+        }
+    }
+
+    [Fact]
+    public async Task DeletingKeepsOrRemovesTheFiles()
+    {
+        var (registry, pending) = await CreateCommitted();
+        using (registry)
+        {
+            var entry = registry.Vaults.Single();
+            registry.Remove(entry);
+            Assert.True(File.Exists(pending.Layout.HeaderPath));
+            Assert.True(registry.CanAddVault);
+
+            Assert.Null(registry.AddExisting(pending.Layout.Root));
+            entry = registry.Vaults.Single();
+            registry.Unlock(entry);
+            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
+            Assert.Null(await registry.DeleteVaultAsync(entry));
+            Assert.False(Directory.Exists(pending.Layout.Root));
+            Assert.Empty(registry.Vaults);
+        }
+    }
+
+    [Fact]
+    public void SettingsAreSavedAsTheyChange()
+    {
+        using (var registry = new AppRegistry())
+        {
+            registry.SetIdleLockMinutes(5);
+            registry.SetUnlockOnInsert(false);
+            registry.SetAppearance(UiAppearance.Light);
+        }
+        var text = File.ReadAllText(Path.Combine(KeyBus.ConfigHome, "CYDENIX", "settings.json"));
+        Assert.Contains("\"IdleLockMinutes\": 5", text);
+        Assert.Contains("\"UnlockOnInsert\": false", text);
+        Assert.Contains("\"Appearance\": \"light\"", text);
+        Assert.Equal(UiAppearance.Light, Theme.Appearance);
+        Theme.Apply(UiAppearance.Dark, false);
+    }
+
+    [Fact]
+    public async Task OnlyAUserStartedFailureReachesTheDialog()
+    {
+        var (registry, _) = await CreateCommitted();
+        using (registry)
+        {
+            var entry = registry.Vaults.Single();
+            registry.Lock(entry);
+            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+            var dialogs = new List<VelriDorErrorKind>();
+            var notices = new List<string>();
+            registry.UnlockFailedDialog += (_, kind, _) => { lock (dialogs) dialogs.Add(kind); };
+            registry.Notice += text => { lock (notices) notices.Add(text); };
+
+            // A key that isn't this drive's, inserted in the background: nothing is shown.
+            KeyBus.Plug("remove", "card");
+            KeyBus.Plug("add", "stranger", "nfc");
+            entry.Coordinator.RequestUnlockOnInsert();
+            Assert.True(KeyBus.Until(() => notices.Count >= 1));
+            Thread.Sleep(300);
+            Assert.Equal(new[] { "Touch your key to unlock" }, notices);
+            Assert.Empty(dialogs);
+
+            // The same failure from the Unlock item goes to the dialog.
+            registry.Unlock(entry);
+            Assert.True(KeyBus.Until(() => dialogs.Count == 1));
+            Assert.Equal(VelriDorErrorKind.KeyNotRegistered, dialogs.Single());
+        }
+    }
+
+    [Fact]
+    public void UserFacingTextFollowsTheErrorKind()
+    {
+        Assert.Equal(UserFacing.Error(VelriDorErrorKind.KeyNotRegistered), UserFacing.From(VelriDorException.CredentialNotOnThisKey()));
+        Assert.Contains("isn’t supported", UserFacing.NotGenuineKeyMessage);
+        Assert.Contains("two ways to unlock", UserFacing.From(VelriDorException.WouldLeaveTooFewUnlockers()));
+        Assert.Contains("backup was used", UserFacing.From(VelriDorException.HeaderCorrupt(true)));
+        Assert.Contains("and its backup are corrupt", UserFacing.From(VelriDorException.HeaderCorrupt()));
+        Assert.Contains("version (7)", UserFacing.From(VelriDorException.UnsupportedVersion(7)));
+        Assert.Equal("Block 3 of “a.txt” failed verification.", UserFacing.From(VelriDorException.LdfsBlockCorrupt("a.txt", 3)));
+        Assert.Equal("A CYDENIX Drive already exists here:\n/x", UserFacing.From(new IOException("A vault already exists here: /x")));
+        // Anything else shows one safe line, never its detail.
+        Assert.Equal("Something went wrong. Please try again.", UserFacing.From(new InvalidOperationException("/secret/path")));
+        Assert.Equal("Something went wrong. Please try again.", UserFacing.Error(VelriDorErrorKind.DokanMountFailed));
+    }
+
+    [Fact]
+    public void AppearanceTextRoundTrips()
+    {
+        foreach (var appearance in new[] { UiAppearance.Dark, UiAppearance.Light, UiAppearance.System })
+            Assert.Equal(appearance, Theme.Parse(Theme.Persist(appearance)));
+        Assert.Equal(UiAppearance.Dark, Theme.Parse("purple"));
+        Assert.Equal(UiAppearance.Dark, Theme.Parse(null));
+    }
+
+    [Fact]
+    public void SettingsLoadDefaultsForWhatIsMissingOrUnreadable()
+    {
+        var path = Path.Combine(KeyBus.ConfigHome, "CYDENIX", "settings.json");
+        Assert.Equal(15, AppSettings.Load().IdleLockMinutes);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, "{ not json");
+        Assert.Equal("dark", AppSettings.Load().Appearance);
+        File.WriteAllText(path, "{ \"IdleLockMinutes\": 30 }");
+        var partial = AppSettings.Load();
+        Assert.Equal(30, partial.IdleLockMinutes);
+        Assert.True(partial.UnlockOnInsert);
+        Assert.False(partial.WelcomeShown);
+    }
+}
