@@ -58,7 +58,9 @@ internal sealed class GlobalHotKey : NativeWindow, IDisposable
     {
         if (_registered) UnregisterHotKey(Handle, HotKeyId);
         _registered = false;
-        if (Handle != IntPtr.Zero) DestroyHandle();
+        // Mono's WinForms can't destroy a window that isn't a control's; the process then frees it.
+        try { if (Handle != IntPtr.Zero) DestroyHandle(); }
+        catch (InvalidCastException) { }
     }
 
     [DllImport("user32.dll", SetLastError = true)]

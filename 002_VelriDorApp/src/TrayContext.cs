@@ -420,8 +420,15 @@ public sealed class TrayContext : ApplicationContext
         // Nothing happens if the drive has no mount point; a trailing backslash makes the shell
         // open the root folder.
         var path = v.State.MountPoint?.Path;
-        if (path != null)
-            System.Diagnostics.Process.Start(new ProcessStartInfo(path + "\\") { UseShellExecute = true });
+        try
+        {
+            if (path != null)
+                System.Diagnostics.Process.Start(new ProcessStartInfo(path + "\\") { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            ConfirmDialog.Info(Loc.BrandName, UserFacing.GenericFailure(ex));
+        }
     }
 
     private void AddExisting()
