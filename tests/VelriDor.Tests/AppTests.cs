@@ -31,6 +31,12 @@ public class AppTests : IDisposable
         return registry;
     }
 
+    private static void Lock(AppRegistry registry, VaultEntry entry)
+    {
+        registry.Lock(entry);
+        Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+    }
+
     private async Task<(AppRegistry Registry, AppRegistry.PendingVault Pending)> CreateCommitted()
     {
         KeyBus.Plug("add", "card", "nfc");
@@ -52,8 +58,7 @@ public class AppTests : IDisposable
             Assert.Equal(entry.Coordinator.MountPoint, entry.State.MountPoint!.Path);
             Assert.False(registry.CanAddVault);
             Assert.Contains(pending.Layout.Root, File.ReadAllText(Path.Combine(KeyBus.ConfigHome, "CYDENIX", "vaults.json")).Replace("\\\\", "\\"));
-            registry.Lock(entry);
-            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+            Lock(registry, entry);
         }
         // The next start finds the drive again, locked.
         using var again = Started();
@@ -99,8 +104,7 @@ public class AppTests : IDisposable
         using (registry)
         {
             var entry = registry.Vaults.Single();
-            registry.Lock(entry);
-            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+            Lock(registry, entry);
             var wrong = (string[])pending.Words.Clone();
             (wrong[0], wrong[1]) = (wrong[1], wrong[0]);
             Assert.False(AppRegistry.CheckRecovery(entry, wrong));
@@ -129,8 +133,7 @@ public class AppTests : IDisposable
             registry.RevokeKey(entry, first);
             Assert.Equal(1, HeaderStore.Load(entry.Layout).Header.FidoUnlockers.Count());
             // The spare key alone unlocks it now.
-            registry.Lock(entry);
-            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+            Lock(registry, entry);
             registry.Unlock(entry);
             Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
         }
@@ -195,8 +198,7 @@ public class AppTests : IDisposable
         using (registry)
         {
             var entry = registry.Vaults.Single();
-            registry.Lock(entry);
-            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
+            Lock(registry, entry);
             var dialogs = new List<VelriDorErrorKind>();
             var notices = new List<string>();
             registry.UnlockFailedDialog += (_, kind, _) => { lock (dialogs) dialogs.Add(kind); };
