@@ -33,7 +33,7 @@ internal sealed class GlobalHotKey : NativeWindow, IDisposable
         CreateHandle(new CreateParams { Caption = "" });
         // MOD_NOREPEAT is always added, whatever modifiers the caller passes.
         _registered = RegisterHotKey(Handle, HotKeyId, modifiers | MOD_NOREPEAT, (uint)key);
-        if (!_registered) DestroyHandle();
+        if (!_registered) DestroyOwnHandle();
     }
 
     /// <summary>Register Ctrl+Alt+Shift+L; null when the combination isn't available.</summary>
@@ -58,6 +58,11 @@ internal sealed class GlobalHotKey : NativeWindow, IDisposable
     {
         if (_registered) UnregisterHotKey(Handle, HotKeyId);
         _registered = false;
+        DestroyOwnHandle();
+    }
+
+    private void DestroyOwnHandle()
+    {
         // Mono's WinForms can't destroy a window that isn't a control's; the process then frees it.
         try { if (Handle != IntPtr.Zero) DestroyHandle(); }
         catch (InvalidCastException) { }

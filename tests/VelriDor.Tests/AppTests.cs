@@ -66,6 +66,24 @@ public class AppTests : IDisposable
     }
 
     [Fact]
+    public async Task ThePanicHotKeyLocksTheOpenDriveAndIsHeldOnce()
+    {
+        var (registry, _) = await CreateCommitted();
+        using (registry)
+        using (var panic = GlobalHotKey.Panic(registry.LockAllMounted))
+        {
+            Assert.NotNull(panic);
+            Assert.Null(GlobalHotKey.Panic(() => { }));
+            System.Diagnostics.Process.Start("xdotool", "key ctrl+alt+shift+l")!.WaitForExit();
+            Assert.True(KeyBus.Until(() =>
+            {
+                System.Windows.Forms.Application.DoEvents();
+                return registry.Vaults.Single().State.Kind == VaultStateKind.Locked;
+            }));
+        }
+    }
+
+    [Fact]
     public async Task DiscardedCreateLeavesNothingAndNoKeyLeavesNothing()
     {
         using var registry = Started();
