@@ -576,6 +576,8 @@ public sealed class AppRegistry : IDisposable
 
     private void HandleNotice(VaultEntry? entry, VaultNotice notice, string label)
     {
+        // A user-started attempt also ends when it succeeds, so a later background failure is not taken for it.
+        if (notice is VaultNotice.Unlocked && entry is not null) entry.ManualUnlockPending = false;
         if (notice is VaultNotice.UnlockFailed failed)
         {
             // Clear regardless, so a later unrelated failure (background remount, device re-insert) cannot inherit a stale flag. Only a user-initiated attempt's failure reaches the dialog.
