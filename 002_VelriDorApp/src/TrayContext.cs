@@ -132,7 +132,7 @@ public sealed class TrayContext : ApplicationContext
     /// </summary>
     private void UpdateTray()
     {
-        // Reading counts as open because the key was removed but the drive has not yet locked.
+        // GracePeriod counts as open because the key was removed but the drive has not yet locked.
         var mounted = _registry.Vaults.Count(v => v.State.Kind is VaultStateKind.Unlocked or VaultStateKind.GracePeriod);
         var locking = _registry.Vaults.Any(v => v.State.Kind == VaultStateKind.ForceDetaching);
         var anyMounted = mounted > 0 || locking;

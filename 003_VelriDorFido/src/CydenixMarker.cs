@@ -21,8 +21,8 @@ public static class CydenixMarker
     /// <summary>Factory public keys (X||Y, 64 bytes each) this build trusts. This build carries none.</summary>
     public static IReadOnlyList<byte[]> TrustedKeys { get; } = Array.Empty<byte[]>();
 
-    /// <summary>Enforced only when the build carries trusted factory keys.</summary>
-    public static bool IsEnforced => TrustedKeys.Count > 0;
+    /// <summary>The marker check is always in force; with no trusted factory key every key is refused.</summary>
+    public static bool IsEnforced => true;
 
     /// <summary>The bytes a factory key signs for the card key <paramref name="publicKeyXy"/>.</summary>
     public static byte[] Message(byte[] publicKeyXy, string rpId) =>

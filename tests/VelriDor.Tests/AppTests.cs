@@ -1,6 +1,8 @@
 using VelriDor.App;
 using VelriDor.App.Ui;
 using VelriDor.Core;
+using VelriDor.Fido;
+using VelriDor.Ldfs.Mount;
 using VelriDor.Vault;
 
 namespace VelriDor.Tests;
@@ -37,27 +39,35 @@ public class AppTests : IDisposable
         Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Locked));
     }
 
-    private async Task<(AppRegistry Registry, AppRegistry.PendingVault Pending)> CreateCommitted()
+    /// <summary>
+    /// A drive made behind the key-marker check through the test's own binding policy (the WebAuthn
+    /// provider over an NFC stand-in key), found by the registry as the program finds one, and
+    /// unlocked with its key.
+    /// </summary>
+    private async Task<(AppRegistry Registry, string[] Words)> AddedAndUnlocked()
     {
         KeyBus.Plug("add", "card", "nfc");
+        var root = Path.Combine(_drives, AppRegistry.FixedVaultName);
+        var created = await VaultService.CreateAsync(root, AppRegistry.FixedVaultName, 1024, new WebAuthnFidoProvider(),
+            "First key", bindingPolicy: new VaultBinding.Policy(false, Array.Empty<byte[]>()));
         var registry = Started();
-        var pending = await registry.CreateAsync(_drives, "CYDENIX");
-        registry.CommitCreate(pending);
-        Assert.True(KeyBus.Until(() => registry.Vaults.Single().State.Kind == VaultStateKind.Unlocked));
-        return (registry, pending);
+        Assert.Null(registry.AddExisting(root));
+        var entry = registry.Vaults.Single();
+        registry.Unlock(entry);
+        Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
+        return (registry, created.RecoveryWords);
     }
 
     [Fact]
-    public async Task CreatedDriveIsCommittedMountedAndListed()
+    public async Task AddedDriveUnlocksWithItsKeyAndIsListedAgainAtTheNextStart()
     {
-        var (registry, pending) = await CreateCommitted();
+        var (registry, _) = await AddedAndUnlocked();
         using (registry)
         {
-            Assert.Equal(24, pending.Words.Length);
             var entry = registry.Vaults.Single();
             Assert.Equal(entry.Coordinator.MountPoint, entry.State.MountPoint!.Path);
-            Assert.False(registry.CanAddVault);
-            Assert.Contains(pending.Layout.Root, File.ReadAllText(Path.Combine(KeyBus.ConfigHome, "CYDENIX", "vaults.json")).Replace("\\\\", "\\"));
+            Assert.Equal("A CYDENIX Drive already exists.", registry.AddExisting(entry.Layout.Root));
+            Assert.Contains(entry.Layout.Root, File.ReadAllText(Path.Combine(KeyBus.ConfigHome, "CYDENIX", "vaults.json")).Replace("\\\\", "\\"));
             Lock(registry, entry);
         }
         // The next start finds the drive again, locked.
@@ -68,7 +78,7 @@ public class AppTests : IDisposable
     [Fact]
     public async Task ThePanicHotKeyLocksTheOpenDriveAndIsHeldOnce()
     {
-        var (registry, _) = await CreateCommitted();
+        var (registry, _) = await AddedAndUnlocked();
         using (registry)
         using (var panic = GlobalHotKey.Panic(registry.LockAllMounted))
         {
@@ -84,88 +94,67 @@ public class AppTests : IDisposable
     }
 
     [Fact]
-    public async Task DiscardedCreateLeavesNothingAndNoKeyLeavesNothing()
+    public async Task TheKeyMarkerCheckRefusesCreateAndAddAKeyAndLeavesNothing()
     {
-        using var registry = Started();
-        var error = await Assert.ThrowsAsync<VelriDorException>(() => registry.CreateAsync(_drives, "CYDENIX"));
-        Assert.Equal(VelriDorErrorKind.Timeout, error.Kind);
-        Assert.Empty(Directory.EnumerateFileSystemEntries(_drives));
-
-        KeyBus.Plug("add", "card", "nfc");
-        var pending = await registry.CreateAsync(_drives, "CYDENIX");
-        AppRegistry.DiscardCreate(pending);
-        Assert.False(Directory.Exists(pending.Layout.Root));
-        Assert.Empty(registry.Vaults);
-    }
-
-    [Fact]
-    public async Task ExistingDriveIsAddedOnceAndAFolderThatIsNoDriveSaysWhy()
-    {
-        string root;
-        var (creator, pending) = await CreateCommitted();
-        using (creator)
+        using (var registry = Started())
         {
-            root = pending.Layout.Root;
-            creator.Remove(creator.Vaults.Single());
+            var error = await Assert.ThrowsAsync<VelriDorException>(() => registry.CreateAsync(_drives, "CYDENIX"));
+            Assert.Equal(VelriDorErrorKind.Timeout, error.Kind);
+
+            KeyBus.Plug("add", "card", "nfc");
+            var touches = new List<int>();
+            error = await Assert.ThrowsAsync<VelriDorException>(() => registry.CreateAsync(_drives, "CYDENIX", touches.Add));
+            Assert.Equal(new[] { 1 }, touches);
+            Assert.StartsWith("This key can’t be used with CYDENIX Drive.", UserFacing.From(error));
+            Assert.Empty(Directory.EnumerateFileSystemEntries(_drives));
+            Assert.Empty(registry.Vaults);
         }
-        using var registry = Started();
-        Assert.StartsWith("Couldn’t load CYDENIX Drive", registry.AddExisting(_drives));
-        Assert.Null(registry.AddExisting(root));
-        Assert.Single(registry.Vaults);
-        Assert.Equal("A CYDENIX Drive already exists.", registry.AddExisting(root));
+
+        var (added, _) = await AddedAndUnlocked();
+        using (added)
+        {
+            var entry = added.Vaults.Single();
+            var header = File.ReadAllText(entry.Layout.HeaderPath);
+            await added.AddKeyUnlockAsync(entry);
+            KeyBus.Plug("remove", "card");
+            KeyBus.Plug("add", "spare", "nfc");
+            Assert.Equal(VelriDorErrorKind.KeyRoleForbidden, (await Assert.ThrowsAsync<VelriDorException>(() => added.AddKeyEnrollAsync())).Kind);
+            Assert.Equal(header, File.ReadAllText(entry.Layout.HeaderPath));
+            Assert.Equal(1, entry.FidoKeyCount);
+        }
     }
 
     [Fact]
     public async Task RecoveryWordsUnlockTheDrive()
     {
-        var (registry, pending) = await CreateCommitted();
+        var (registry, words) = await AddedAndUnlocked();
         using (registry)
         {
             var entry = registry.Vaults.Single();
             Lock(registry, entry);
-            var wrong = (string[])pending.Words.Clone();
+            var wrong = (string[])words.Clone();
             (wrong[0], wrong[1]) = (wrong[1], wrong[0]);
             Assert.False(AppRegistry.CheckRecovery(entry, wrong));
-            Assert.True(AppRegistry.CheckRecovery(entry, pending.Words));
-            registry.UnlockWithRecovery(entry, pending.Words);
+            Assert.True(AppRegistry.CheckRecovery(entry, words));
+            registry.UnlockWithRecovery(entry, words);
             Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
         }
     }
 
     [Fact]
-    public async Task AKeyIsAddedWithTheEnrolledKeyAndRevokedWhileTwoWaysRemain()
+    public async Task AddingAKeyNeedsAnEnrolledKeyFirstAndTheLastKeyStays()
     {
-        var (registry, _) = await CreateCommitted();
+        var (registry, _) = await AddedAndUnlocked();
         using (registry)
         {
             var entry = registry.Vaults.Single();
             var first = entry.Header.FidoUnlockers.Single().Id;
             Assert.Equal(VelriDorErrorKind.SlotsMinimum, Assert.Throws<VelriDorException>(() => registry.RevokeKey(entry, first)).Kind);
-
-            await registry.AddKeyUnlockAsync(entry);
-            KeyBus.Plug("remove", "card");
-            KeyBus.Plug("add", "spare", "nfc");
-            await registry.AddKeyEnrollAsync();
-            Assert.Equal(2, entry.FidoKeyCount);
-
-            registry.RevokeKey(entry, first);
             Assert.Equal(1, HeaderStore.Load(entry.Layout).Header.FidoUnlockers.Count());
-            // The spare key alone unlocks it now.
-            Lock(registry, entry);
-            registry.Unlock(entry);
-            Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
-        }
-    }
 
-    [Fact]
-    public async Task AddingAKeyNeedsAnEnrolledKeyFirst()
-    {
-        var (registry, _) = await CreateCommitted();
-        using (registry)
-        {
             KeyBus.Plug("remove", "card");
             KeyBus.Plug("add", "stranger", "nfc");
-            var e = await Assert.ThrowsAsync<VelriDorException>(() => registry.AddKeyUnlockAsync(registry.Vaults.Single()));
+            var e = await Assert.ThrowsAsync<VelriDorException>(() => registry.AddKeyUnlockAsync(entry));
             Assert.Equal(VelriDorErrorKind.InvalidCredential, e.Kind);
             Assert.Equal(VelriDorErrorKind.UnwrapFailed, (await Assert.ThrowsAsync<VelriDorException>(() => registry.AddKeyEnrollAsync())).Kind);
         }
@@ -174,20 +163,22 @@ public class AppTests : IDisposable
     [Fact]
     public async Task DeletingKeepsOrRemovesTheFiles()
     {
-        var (registry, pending) = await CreateCommitted();
+        var (registry, _) = await AddedAndUnlocked();
         using (registry)
         {
             var entry = registry.Vaults.Single();
+            var layout = entry.Layout;
             registry.Remove(entry);
-            Assert.True(File.Exists(pending.Layout.HeaderPath));
+            Assert.True(File.Exists(layout.HeaderPath));
             Assert.True(registry.CanAddVault);
 
-            Assert.Null(registry.AddExisting(pending.Layout.Root));
+            Assert.StartsWith("Couldn’t load CYDENIX Drive", registry.AddExisting(_drives));
+            Assert.Null(registry.AddExisting(layout.Root));
             entry = registry.Vaults.Single();
             registry.Unlock(entry);
             Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
             Assert.Null(await registry.DeleteVaultAsync(entry));
-            Assert.False(Directory.Exists(pending.Layout.Root));
+            Assert.False(Directory.Exists(layout.Root));
             Assert.Empty(registry.Vaults);
         }
     }
@@ -212,7 +203,7 @@ public class AppTests : IDisposable
     [Fact]
     public async Task OnlyAUserStartedFailureReachesTheDialog()
     {
-        var (registry, _) = await CreateCommitted();
+        var (registry, _) = await AddedAndUnlocked();
         using (registry)
         {
             var entry = registry.Vaults.Single();

@@ -21,10 +21,10 @@ public class FidoTests
     [Fact]
     public async Task BindingEnrollsAKeyWhenNotEnforced()
     {
-        Assert.False(CydenixMarker.IsEnforced);
         var fido = new MockFidoProvider();
         var touches = new List<int>();
-        using var bound = await VaultBinding.BindAsync(fido, Salt, false, "First key", onTouch: touches.Add);
+        using var bound = await VaultBinding.BindAsync(fido, Salt, false, "First key", onTouch: touches.Add,
+            policy: new VaultBinding.Policy(false, Array.Empty<byte[]>()));
         Assert.False(bound.UsedResident);
         Assert.Equal(new[] { 1, 2 }, touches);
         using var again = await fido.DeriveSecretAsync(CydenixMarker.RpId, bound.CredentialId, Salt, false);

@@ -25,7 +25,8 @@ public class MountTests : IDisposable
 
     private async Task<(VaultCreateResult Result, VaultLayout Layout, Header Header)> Create(IFidoProvider? fido = null, int grace = 0)
     {
-        var result = await VaultService.CreateAsync(VaultPath, "CYDENIX", 100, fido, "First key", requirePin: false);
+        var result = await VaultService.CreateAsync(VaultPath, "CYDENIX", 100, fido, "First key", requirePin: false,
+            bindingPolicy: new VaultBinding.Policy(false, Array.Empty<byte[]>()));
         var layout = VaultService.ResolveLayout(VaultPath);
         var header = HeaderStore.Load(layout).Header;
         header.Policy.GracePeriodSec = grace;
