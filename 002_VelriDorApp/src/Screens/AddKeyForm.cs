@@ -165,10 +165,12 @@ internal sealed class AddKeyForm : AppWindow
             await _registry.AddKeyEnrollAsync(n =>
             {
                 _touchStep = n;
-                // The progress callback may run off the UI thread, so it marshals through
-                // BeginInvoke; it is skipped when there is no handle, for example after the window
-                // has closed.
-                if (IsHandleCreated) BeginInvoke(() => Render(Phase.WorkingBackup));
+                // The progress callback renders at once on the UI thread, so that a refusal rendered
+                // after it stays; off the UI thread it marshals through BeginInvoke. It is skipped
+                // when there is no handle, for example after the window has closed.
+                if (!IsHandleCreated) return;
+                if (InvokeRequired) BeginInvoke(() => Render(Phase.WorkingBackup));
+                else Render(Phase.WorkingBackup);
             });
             Render(Phase.Done);
         }
