@@ -1,4 +1,6 @@
+using System.Windows.Forms;
 using VelriDor.App;
+using VelriDor.App.Screens;
 using VelriDor.App.Ui;
 using VelriDor.Core;
 using VelriDor.Fido;
@@ -111,17 +113,41 @@ public class AppTests : IDisposable
         }
 
         var (added, _) = await AddedAndUnlocked();
-        using (added)
+        // Add a key runs through its window, on a UI thread as in the tray program.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        try
         {
-            var entry = added.Vaults.Single();
-            var header = File.ReadAllText(entry.Layout.HeaderPath);
-            await added.AddKeyUnlockAsync(entry);
-            KeyBus.Plug("remove", "card");
-            KeyBus.Plug("add", "spare", "nfc");
-            Assert.Equal(VelriDorErrorKind.KeyRoleForbidden, (await Assert.ThrowsAsync<VelriDorException>(() => added.AddKeyEnrollAsync())).Kind);
-            Assert.Equal(header, File.ReadAllText(entry.Layout.HeaderPath));
-            Assert.Equal(1, entry.FidoKeyCount);
+            using (added)
+            using (var form = new AddKeyForm(added, added.Vaults.Single()))
+            {
+                var entry = added.Vaults.Single();
+                var header = File.ReadAllText(entry.Layout.HeaderPath);
+                form.Show();
+                Button(form, "Continue")!.PerformClick();
+                Assert.True(KeyBus.Until(() => Pumped(() => Button(form, "Continue") != null)));
+                KeyBus.Plug("remove", "card");
+                KeyBus.Plug("add", "spare", "nfc");
+                Button(form, "Continue")!.PerformClick();
+                Assert.True(KeyBus.Until(() => Pumped(() => Button(form, "OK") != null)));
+                // The refusal stays on screen: no queued prompt replaces it.
+                for (var i = 0; i < 50; i++) Pumped(() => true);
+                Assert.NotNull(Button(form, "OK"));
+                Assert.Equal(header, File.ReadAllText(entry.Layout.HeaderPath));
+                Assert.Equal(1, entry.FidoKeyCount);
+            }
         }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+    }
+
+    private static FlatButton? Button(Control parent, string text) =>
+        parent.Controls.Cast<Control>().Select(c => c is FlatButton b && b.Text == text ? b : Button(c, text)).FirstOrDefault(b => b != null);
+
+    private static bool Pumped(Func<bool> condition)
+    {
+        Application.DoEvents();
+        Thread.Sleep(10);
+        return condition();
     }
 
     [Fact]
