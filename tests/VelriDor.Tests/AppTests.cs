@@ -87,11 +87,7 @@ public class AppTests : IDisposable
             Assert.NotNull(panic);
             Assert.Null(GlobalHotKey.Panic(() => { }));
             System.Diagnostics.Process.Start("xdotool", "key ctrl+alt+shift+l")!.WaitForExit();
-            Assert.True(KeyBus.Until(() =>
-            {
-                System.Windows.Forms.Application.DoEvents();
-                return registry.Vaults.Single().State.Kind == VaultStateKind.Locked;
-            }));
+            Assert.True(KeyBus.Until(() => Pumped(() => registry.Vaults.Single().State.Kind == VaultStateKind.Locked)));
         }
     }
 
@@ -143,6 +139,7 @@ public class AppTests : IDisposable
     private static FlatButton? Button(Control parent, string text) =>
         parent.Controls.Cast<Control>().Select(c => c is FlatButton b && b.Text == text ? b : Button(c, text)).FirstOrDefault(b => b != null);
 
+    /// <summary>Handles the waiting window messages, then checks the condition.</summary>
     private static bool Pumped(Func<bool> condition)
     {
         Application.DoEvents();
