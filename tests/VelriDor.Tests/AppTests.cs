@@ -147,6 +147,30 @@ public class AppTests : IDisposable
         return condition();
     }
 
+    /// <summary>Presses Escape in the window that <paramref name="show"/> opens; false when it stays open.</summary>
+    private static bool EscapeCloses(Action show)
+    {
+        var ticks = 0;
+        var stayedOpen = false;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().LastOrDefault() is not { } window) return;
+            if (ticks++ == 5)
+            {
+                var escape = Message.Create(window.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero);
+                window.PreProcessMessage(ref escape);
+            }
+            else if (ticks > 40) { stayedOpen = true; window.Close(); }
+        };
+        timer.Start();
+        // The window installs its own synchronization context on this thread; the test's awaits go on without it.
+        var context = SynchronizationContext.Current;
+        try { show(); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+        return !stayedOpen;
+    }
+
     [Fact]
     public async Task RecoveryWordsUnlockTheDrive()
     {
@@ -159,6 +183,7 @@ public class AppTests : IDisposable
             (wrong[0], wrong[1]) = (wrong[1], wrong[0]);
             Assert.False(AppRegistry.CheckRecovery(entry, wrong));
             Assert.True(AppRegistry.CheckRecovery(entry, words));
+            Assert.True(EscapeCloses(() => RecoveryUnlockForm.Prompt(entry.DisplayName, w => AppRegistry.CheckRecovery(entry, w))));
             registry.UnlockWithRecovery(entry, words);
             Assert.True(KeyBus.Until(() => entry.State.Kind == VaultStateKind.Unlocked));
         }
@@ -191,6 +216,7 @@ public class AppTests : IDisposable
         {
             var entry = registry.Vaults.Single();
             var layout = entry.Layout;
+            Assert.True(EscapeCloses(() => ConfirmDialog.RemoveVault("Delete CYDENIX Drive")));
             registry.Remove(entry);
             Assert.True(File.Exists(layout.HeaderPath));
             Assert.True(registry.CanAddVault);

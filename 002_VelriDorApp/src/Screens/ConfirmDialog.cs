@@ -136,10 +136,10 @@ internal static class ConfirmDialog
 
     private static void BindEscape(Form w)
     {
-        // The hidden zero-size button exists only to give the form a CancelButton, so Escape
-        // closes it with DialogResult.Cancel and no Click handler runs; callers then see their
-        // "not picked" value.
-        var esc = new Button { DialogResult = DialogResult.Cancel, Size = Size.Empty, Visible = false };
+        // The zero-size button exists only to give the form a CancelButton, so Escape closes it
+        // with DialogResult.Cancel and no Click handler runs; callers then see their "not picked"
+        // value. It stays visible, out of the tab order, because a hidden button ignores Escape.
+        var esc = new Button { DialogResult = DialogResult.Cancel, Size = Size.Empty, TabStop = false };
         w.CancelButton = esc;
         w.Controls.Add(esc);
     }

@@ -173,7 +173,7 @@ internal static class RecoveryUnlockForm
         }
         EventHandler onReveal = (_, _) => SetReveal(!shown);
         reveal.Click += onReveal;
-        // Esc cancels through a hidden button.
+        // Esc cancels through a zero-size button.
         w.CancelButton = UnlockForm.DummyCancel(w);
         ok.Click += (_, _) => TryUnlock();
         cancel.Click += (_, _) => w.Close();

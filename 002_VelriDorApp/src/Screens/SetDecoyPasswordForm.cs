@@ -98,7 +98,7 @@ internal sealed class SetDecoyPasswordForm : AppWindow
             }
         };
 
-        // Esc closes through the hidden cancel button.
+        // Esc closes through the zero-size cancel button.
         CancelButton = UnlockForm.DummyCancel(this);
         _host.SetFooter(save, cancel);
         Shown += (_, _) => p1.Inner.Focus();

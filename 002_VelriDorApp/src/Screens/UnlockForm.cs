@@ -13,14 +13,14 @@ namespace VelriDor.App.Screens;
 internal static class UnlockForm
 {
     /// <summary>
-    /// Invisible button for a form's AcceptButton; clicking it runs <paramref name="onEnter"/>.
+    /// Zero-size button for a form's AcceptButton; clicking it runs <paramref name="onEnter"/>.
     /// The visible buttons of each form are custom footer buttons, not this one.
     /// </summary>
     internal static IButtonControl DummyAccept(Form w, Action onEnter)
     {
-        // Zero-sized and hidden, so it never shows up in layout, while PerformClick through
-        // AcceptButton still reaches onEnter.
-        var b = new Button { Size = Size.Empty, Visible = false };
+        // Zero-sized and out of the tab order, so it never shows up in layout or takes focus. It
+        // stays visible, because PerformClick through AcceptButton ignores a hidden button.
+        var b = new Button { Size = Size.Empty, TabStop = false };
         b.Click += (_, _) => onEnter();
         // Added to the form so it is disposed with it.
         w.Controls.Add(b);
@@ -29,8 +29,9 @@ internal static class UnlockForm
 
     internal static Button DummyCancel(Form w)
     {
-        // Invisible cancel button: carries DialogResult.Cancel so Esc closes the dialog.
-        var b = new Button { DialogResult = DialogResult.Cancel, Size = Size.Empty, Visible = false };
+        // Zero-sized cancel button: carries DialogResult.Cancel so Esc closes the dialog. It stays
+        // visible, because PerformClick through CancelButton ignores a hidden button.
+        var b = new Button { DialogResult = DialogResult.Cancel, Size = Size.Empty, TabStop = false };
         // Added to the form so it is disposed with it.
         w.Controls.Add(b);
         return b;
