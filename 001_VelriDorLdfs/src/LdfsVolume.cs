@@ -168,10 +168,12 @@ public sealed class LdfsVolume
         // With no components the timestamps of the data root itself are changed; TryResolve leaves
         // the physical path in target on success.
         if (comps.Count != 0 && !TryResolve(comps, out target)) throw new FileNotFoundException(path);
-        // File.Set*TimeUtc are used for folders as well as files.
-        if (creationUtc is { } c) File.SetCreationTimeUtc(target, c);
-        if (lastAccessUtc is { } a) File.SetLastAccessTimeUtc(target, a);
-        if (lastWriteUtc is { } w) File.SetLastWriteTimeUtc(target, w);
+        // A folder's times go through DirectoryInfo, since the file setters can't open a folder on
+        // Windows.
+        FileSystemInfo info = Directory.Exists(target) ? new DirectoryInfo(target) : new FileInfo(target);
+        if (creationUtc is { } c) info.CreationTimeUtc = c;
+        if (lastAccessUtc is { } a) info.LastAccessTimeUtc = a;
+        if (lastWriteUtc is { } w) info.LastWriteTimeUtc = w;
     }
 
     // ---------- Convenience ----------
