@@ -255,10 +255,15 @@ public sealed class AppRegistry : IDisposable
         if (entry.State.Kind != VaultStateKind.Locked)
             return Loc.T("Couldn’t unmount CYDENIX Drive, so nothing was deleted. Close any files or apps using it and try again.");
         // The coordinator is disposed before the folder is deleted, so it no longer touches files
-        // that are being removed. The entry stays in the list if the delete fails.
+        // that are being removed. If the delete fails, the drive is listed again with a new one.
         entry.Coordinator.Dispose();
         try { Directory.Delete(entry.Layout.Root, recursive: true); }
-        catch (Exception ex) { return Loc.F("Couldn’t delete CYDENIX Drive: {0}", UserFacing.GenericFailure(ex)); }
+        catch (Exception ex)
+        {
+            _vaults.Remove(entry);
+            AddEntry(entry.Layout, entry.Header);
+            return Loc.F("Couldn’t delete CYDENIX Drive: {0}", UserFacing.GenericFailure(ex));
+        }
         _vaults.Remove(entry);
         Persist();
         Changed?.Invoke();
@@ -450,7 +455,9 @@ public sealed class AppRegistry : IDisposable
                 VaultCrypto.NextFidoUnlockerId(header), Loc.T("Backup key"),
                 bound.CredentialId, saltBytes, bound.Secret, vmk, header.VaultId,
                 DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), "fido2-hmac-secret"));
-            HeaderStore.Write(header, entry.Layout);
+            // A header that can't be saved drops the new unlocker again, so memory matches the disk.
+            try { HeaderStore.Write(header, entry.Layout); }
+            catch { header.Unlockers.RemoveAt(header.Unlockers.Count - 1); throw; }
             // Copy the master key before AddKeyCancel disposes _addKeyVmk. The copy goes to
             // MountFromVmk, not the disposed buffer.
             var keep = new SecureBytes(vmk.Span);
