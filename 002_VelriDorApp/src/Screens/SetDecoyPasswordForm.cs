@@ -67,7 +67,7 @@ internal sealed class SetDecoyPasswordForm : AppWindow
         var save = new FlatButton(Loc.T("Save"), ButtonKind.Primary);
         var cancel = new FlatButton(Loc.T("Cancel"), ButtonKind.Secondary);
         cancel.Click += (_, _) => Close();
-        save.Click += (_, _) =>
+        save.Click += async (_, _) =>
         {
             if (!DecoyVault.IsAcceptablePassword(p1.Value))
             {
@@ -85,16 +85,17 @@ internal sealed class SetDecoyPasswordForm : AppWindow
             // Both boxes are cleared before the slow work starts, so the password text is not left
             // in the controls.
             p1.Value = p2.Value = "";
-            // The busy view is shown before the call, and SetDecoyPassword runs on the UI thread.
+            // The busy view is shown before the call, and SetDecoyPassword runs on a background task
+            // so the view paints; a window closed meanwhile shows nothing more.
             ShowWorking();
             try
             {
-                _registry.SetDecoyPassword(_entry, pwd);
-                ShowDone();
+                await Task.Run(() => _registry.SetDecoyPassword(_entry, pwd));
+                if (!IsDisposed) ShowDone();
             }
             catch (Exception ex)
             {
-                ShowFailed(UserFacing.From(ex));
+                if (!IsDisposed) ShowFailed(UserFacing.From(ex));
             }
         };
 
