@@ -115,13 +115,16 @@ internal sealed class WizardHost
         Body.AutoScrollPosition = Point.Empty;
         Body.AutoScrollMinSize = Size.Empty;
         Body.BackColor = Theme.Bg;
+        // The page it replaces is disposed, so its window handles don't pile up until the form
+        // closes.
+        var old = Body.Controls.Cast<Control>().ToList();
         Body.Controls.Clear();
+        foreach (var c in old) c.Dispose();
         // Docking is cleared because LayoutBody sets the child's bounds itself; a Fill dock would
         // pin it to the viewport and it could never scroll.
         content.Dock = DockStyle.None;
         Body.Controls.Add(content);
-        // Each content size change resizes the scroll area; the handler stays on the old content
-        // when it is replaced.
+        // Each content size change resizes the scroll area.
         content.SizeChanged += (_, _) => LayoutBody();
         Relayout();
     }
