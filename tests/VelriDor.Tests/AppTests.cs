@@ -158,13 +158,15 @@ public class AppTests : IDisposable
             if (Application.OpenForms.Cast<Form>().LastOrDefault() is not { } window) return;
             if (ticks++ == 5)
             {
+                // WM_KEYDOWN, handed to the window as its message loop hands it a key press.
                 var escape = Message.Create(window.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero);
                 window.PreProcessMessage(ref escape);
             }
             else if (ticks > 40) { stayedOpen = true; window.Close(); }
         };
         timer.Start();
-        // The window installs its own synchronization context on this thread; the test's awaits go on without it.
+        // The window installs its own synchronization context on this thread; the test's awaits go
+        // on without it.
         var context = SynchronizationContext.Current;
         try { show(); }
         finally { SynchronizationContext.SetSynchronizationContext(context); }
