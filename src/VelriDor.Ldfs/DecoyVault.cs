@@ -92,38 +92,38 @@ public static class DecoyVault
         using SecureBytes message = new SecureBytes(plaintext);
         // The vault id is bound as associated data, so a control block copied into another vault
         // fails to open.
-        GcmBox sealed_ = Crypto.GcmSeal(containerKey, message, Encoding.UTF8.GetBytes(vaultId));
+        GcmBox box = Crypto.GcmSeal(containerKey, message, Encoding.UTF8.GetBytes(vaultId));
 
         // The header is a 12-byte nonce followed by a 4-byte big-endian ciphertext length.
-        const int gcmBoxHeaderLength = 12 + 4;
-        if (gcmBoxHeaderLength + sealed_.CiphertextAndTag.Length > ControlBlockSize)
+        const int gcmBoxHeaderLength = Crypto.NonceLength + 4;
+        if (gcmBoxHeaderLength + box.CiphertextAndTag.Length > ControlBlockSize)
             throw new InvalidOperationException("Control block is too large");
 
         // The random fill makes every control file 4096 bytes with no visible end to the sealed
         // part.
         byte[] block = Randomness.Bytes(ControlBlockSize);
-        sealed_.Nonce.CopyTo(block.AsSpan(0, 12));
-        BinaryPrimitives.WriteUInt32BigEndian(block.AsSpan(12, 4), (uint)sealed_.CiphertextAndTag.Length);
-        sealed_.CiphertextAndTag.CopyTo(block.AsSpan(gcmBoxHeaderLength));
+        box.Nonce.CopyTo(block.AsSpan(0, Crypto.NonceLength));
+        BinaryPrimitives.WriteUInt32BigEndian(block.AsSpan(Crypto.NonceLength, 4), (uint)box.CiphertextAndTag.Length);
+        box.CiphertextAndTag.CopyTo(block.AsSpan(gcmBoxHeaderLength));
         return block;
     }
 
     public static Control OpenControl(ReadOnlySpan<byte> data, SecureBytes containerKey, string vaultId)
     {
-        const int gcmBoxHeaderLength = 12 + 4;
+        const int gcmBoxHeaderLength = Crypto.NonceLength + 4;
         // Every failure raises UnwrapFailed, so a wrong key and a damaged block look the same to
         // callers.
         if (data.Length < gcmBoxHeaderLength)
             throw VelriDorException.UnwrapFailed();
 
-        uint length = BinaryPrimitives.ReadUInt32BigEndian(data.Slice(12, 4));
+        uint length = BinaryPrimitives.ReadUInt32BigEndian(data.Slice(Crypto.NonceLength, 4));
         // int plus uint is computed as long, so a length near uint.MaxValue cannot wrap past the
         // bound. A value below 16 is too short to carry a tag.
-        if (length < 16 || gcmBoxHeaderLength + length > data.Length)
+        if (length < Crypto.TagLength || gcmBoxHeaderLength + length > data.Length)
             throw VelriDorException.UnwrapFailed();
 
-        var sealed_ = new GcmBox(data[..12].ToArray(), data.Slice(gcmBoxHeaderLength, (int)length).ToArray());
-        SecureBytes opened = Crypto.GcmOpen(containerKey, sealed_, Encoding.UTF8.GetBytes(vaultId));
+        var box = new GcmBox(data[..Crypto.NonceLength].ToArray(), data.Slice(gcmBoxHeaderLength, (int)length).ToArray());
+        SecureBytes opened = Crypto.GcmOpen(containerKey, box, Encoding.UTF8.GetBytes(vaultId));
         try
         {
             // Only an exact 18-byte plaintext is parsed.

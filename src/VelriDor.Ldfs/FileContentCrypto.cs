@@ -20,8 +20,8 @@ public static class FileContentCrypto
         var header = new byte[LdfsFormat.FileHeaderLength];
         LdfsFormat.Magic.CopyTo(header.AsSpan());
         // The header is the magic (3 bytes), then the flags byte, then the 16-byte file id.
-        header[3] = flags;
-        fileId.CopyTo(header.AsSpan(4));
+        header[LdfsFormat.MagicLength] = flags;
+        fileId.CopyTo(header.AsSpan(LdfsFormat.MagicLength + LdfsFormat.FlagsLength));
         return header;
     }
 
@@ -30,10 +30,10 @@ public static class FileContentCrypto
         if (cipherFile.Length < LdfsFormat.FileHeaderLength)
             throw VelriDorException.HeaderCorrupt(false);
         // Only the magic is checked; the flags byte and file id are returned unchecked.
-        if (!cipherFile[..3].SequenceEqual(LdfsFormat.Magic))
+        if (!cipherFile[..LdfsFormat.MagicLength].SequenceEqual(LdfsFormat.Magic))
             throw VelriDorException.HeaderCorrupt(false);
-        byte flags = cipherFile[3];
-        byte[] fileId = cipherFile.Slice(4, LdfsFormat.FileIdLength).ToArray();
+        byte flags = cipherFile[LdfsFormat.MagicLength];
+        byte[] fileId = cipherFile.Slice(LdfsFormat.MagicLength + LdfsFormat.FlagsLength, LdfsFormat.FileIdLength).ToArray();
         return new FileHeader(flags, fileId);
     }
 

@@ -33,9 +33,8 @@ public sealed class LdfsContentCipher : IDisposable
         var k = fileKey.Span.ToArray();
         try
         {
-            // The tag size of 16 bytes matches GcmTagLength; a different value would break the
-            // 28-byte block overhead the whole layout assumes.
-            _gcm = new AesGcm(k, 16);
+            // A different tag size would break the 28-byte block overhead the whole layout assumes.
+            _gcm = new AesGcm(k, LdfsFormat.GcmTagLength);
         }
         finally
         {

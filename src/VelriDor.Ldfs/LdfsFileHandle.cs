@@ -56,7 +56,7 @@ public sealed class LdfsFileHandle : IDisposable
         if (offset < 0 || count <= 0) return Array.Empty<byte>();
         // Sized to what is left before EOF; offset 5000 with 6000 bytes of plaintext and count
         // 4096 gives a 1000-byte buffer.
-        var buf = new byte[(int)Math.Min((long)count, Math.Max(0, PlaintextSize - offset))];
+        var buf = new byte[(int)Math.Min(count, Math.Max(0, PlaintextSize - offset))];
         var n = ReadRangeInto(offset, buf);
         return n == buf.Length ? buf : buf.AsSpan(0, n).ToArray();
     }
@@ -151,7 +151,7 @@ public sealed class LdfsFileHandle : IDisposable
         var lastIdx = (uint)((end - 1) / LdfsFormat.PlaintextBlockSize);
         // Offset 0 with 10000 bytes into an empty file gives blocks 0..2, that is 3 nonces and up
         // to 12372 output bytes.
-        var blockCount = (uint)(lastIdx - firstIdx + 1);
+        var blockCount = lastIdx - firstIdx + 1;
 
         // One CSPRNG draw covers every block's nonce in this call, instead of a separate
         // 12-byte draw per block. The physical output of all blocks goes into one pooled

@@ -11,10 +11,10 @@ namespace VelriDor.Ldfs;
 /// </summary>
 public sealed class LdfsVolume
 {
-    private const int DirIdLength = 16;
-    private const int FileHeaderLength = 20;
-    private const string MarkerFile = ".ldfs.dir";
-    private const string LongNameMap = ".ldfs.longnames";
+    private const int DirIdLength = LdfsFormat.DirIdLength;
+    private const int FileHeaderLength = LdfsFormat.FileHeaderLength;
+    private const string MarkerFile = LdfsFormat.DirIdFileName;
+    private const string LongNameMap = LdfsFormat.LongNamesFileName;
 
     private readonly string _dataRoot;
     private readonly LdfsKeys _keys;
