@@ -298,8 +298,7 @@ internal static class WebAuthnNative
         // dialog.
         var console = GetConsoleWindow();
         if (console != nint.Zero) return console;
-        var fg = GetForegroundWindow();
-        return fg;
+        return GetForegroundWindow();
     }
 
     // -------- API --------
