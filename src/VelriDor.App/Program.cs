@@ -13,10 +13,10 @@ static class Program
         ApplicationConfiguration.Initialize();
         // Settings load before the single-instance check, so a second copy can still theme its
         // "already running" dialog.
-        var pre = AppSettings.Load();
+        var settings = AppSettings.Load();
         Loc.Init();
         // Window chrome per the saved theme, before any screen exists.
-        Ui.Theme.Apply(Ui.Theme.Parse(pre.Appearance), false);
+        Ui.Theme.Apply(Ui.Theme.Parse(settings.Appearance), false);
         // The "Local\" prefix scopes the mutex to this session, so each signed-in user can run one
         // copy. The using keeps it owned until Run returns.
         using var mutex = new Mutex(true, "Local\\CYDENIX-SingleInstance", out bool first);

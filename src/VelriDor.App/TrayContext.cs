@@ -32,7 +32,7 @@ public sealed class TrayContext : ApplicationContext
     private Screens.AboutForm? _about;
     private GlobalHotKey? _panicHotKey;
     private const int MenuMinWidth = 220;
-    private const string PanicShortcut = "Ctrl+Alt+Shift+L";
+    private const string PanicShortcut = GlobalHotKey.PanicDisplay;
 
     public TrayContext()
     {
