@@ -173,9 +173,9 @@ public static class VaultService
         var layout = ResolveLayout(vaultPath);
         var header = HeaderStore.Load(layout).Header;
 
-        // Uses 200000 as the iteration count, the same value as SetDecoyPassword and HasDecoy. If
+        // Uses DecoyVault.Pbkdf2Iterations, the same count as SetDecoyPassword and HasDecoy. If
         // these differ, the same password derives a different key and its decoy is not found.
-        using var containerKey = DecoyVault.ContainerKey(input, header.VaultId, 200000);
+        using var containerKey = DecoyVault.ContainerKey(input, header.VaultId, DecoyVault.Pbkdf2Iterations);
         if (!DecoyVaultStore.HasDecoy(layout.DataPath, containerKey, header.VaultId))
             return null;
 
@@ -209,7 +209,7 @@ public static class VaultService
 
         var layout = ResolveLayout(vaultPath);
         var header = HeaderStore.Load(layout).Header;
-        using var containerKey = DecoyVault.ContainerKey(password, header.VaultId, 200000);
+        using var containerKey = DecoyVault.ContainerKey(password, header.VaultId, DecoyVault.Pbkdf2Iterations);
         // Returns early without error if this password already has a decoy, so calling this again
         // with the same password does not recreate it.
         if (DecoyVaultStore.HasDecoy(layout.DataPath, containerKey, header.VaultId))
@@ -224,7 +224,7 @@ public static class VaultService
     {
         var layout = ResolveLayout(vaultPath);
         var header = HeaderStore.Load(layout).Header;
-        using var containerKey = DecoyVault.ContainerKey(password, header.VaultId, 200000);
+        using var containerKey = DecoyVault.ContainerKey(password, header.VaultId, DecoyVault.Pbkdf2Iterations);
         return DecoyVaultStore.HasDecoy(layout.DataPath, containerKey, header.VaultId);
     }
 
