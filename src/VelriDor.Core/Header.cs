@@ -44,5 +44,5 @@ public sealed class Header
     /// <summary>
     /// Only the first recovery-phrase unlocker is returned if several exist.
     /// </summary>
-    [JsonIgnore] public Unlocker? RecoveryUnlocker => Unlockers.FirstOrDefault(u => u.Type == "recovery-phrase");
+    [JsonIgnore] public Unlocker? RecoveryUnlocker => Unlockers.FirstOrDefault(u => u.Type == VaultCrypto.RecoveryType);
 }

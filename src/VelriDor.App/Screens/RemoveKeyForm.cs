@@ -46,7 +46,7 @@ internal sealed class RemoveKeyForm : AppWindow
 
         bool blocked = false;
         // The recovery phrase is never offered for removal.
-        foreach (var u in header.Unlockers.Where(u => u.Type != "recovery-phrase"))
+        foreach (var u in header.Unlockers.Where(u => u.Type != VaultCrypto.RecoveryType))
         {
             // A key that may not be revoked yet still shows a row, but without a Remove button.
             bool allow = VaultCrypto.CanRevoke(header, u.Id);
